@@ -699,7 +699,7 @@ public class S7PlcDb
         where T : class
     {
         if (!_netplc.IsConnected) return default;
-        return _netplc.ReadStruct(typeof(T), startAdr) as T;
+        return _netplc.ReadStruct(typeof(T), _id, startAdr) as T;
     }
 
     private object? GetDefaultValue(Type type)

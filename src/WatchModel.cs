@@ -11,6 +11,11 @@ public class WatchModel : S7PlcNode
 
     public WatchCallbackDelegate<object> Callback;
 
+    /// <summary>
+    ///     S7Plc.Watch 为同一节点登记的全部回调
+    /// </summary>
+    public List<WatchCallbackDelegate<object>> Callbacks { get; set; } = [];
+
     public int Interval { get; set; } = 100;
 
     /// <summary>
