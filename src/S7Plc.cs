@@ -2107,6 +2107,7 @@ namespace Connection.S7
             if (!validOps.Any()) return 0;
 
             int successCount = 0;
+            void AddSuccesses(int count) => Interlocked.Add(ref successCount, count);
             // Each DB is handled separately: first its bool writes, then its byte writes packed
             // into blocks.
             var opsByDb = validOps.GroupBy(o => o.Node.Db);
@@ -2186,7 +2187,7 @@ namespace Connection.S7
                             {
                                 // ToArray copies the buffer, so the block handed over keeps its
                                 // bytes after the stream is cleared for the next block.
-                                ProcessBlock(currentDb, currentPackedOpsInfo, currentPackedData.ToArray(), isAsync, unawitedTasksInDb, ref successCount);
+                                ProcessBlock(currentDb, currentPackedOpsInfo, currentPackedData.ToArray(), isAsync, unawitedTasksInDb, AddSuccesses);
                                 currentPackedOpsInfo.Clear(); currentPackedData.SetLength(0);
                                 currentPackedOpsInfo.Add(currentOp);
                                 currentPackedData.Write(currentOp.PreparedBytes, 0, currentOp.PreparedBytes.Length);
@@ -2194,7 +2195,7 @@ namespace Connection.S7
                         }
                         else // Not contiguous
                         {
-                            ProcessBlock(currentDb, currentPackedOpsInfo, currentPackedData.ToArray(), isAsync, unawitedTasksInDb, ref successCount);
+                            ProcessBlock(currentDb, currentPackedOpsInfo, currentPackedData.ToArray(), isAsync, unawitedTasksInDb, AddSuccesses);
                             currentPackedOpsInfo.Clear(); currentPackedData.SetLength(0);
                             currentPackedOpsInfo.Add(currentOp);
                             currentPackedData.Write(currentOp.PreparedBytes, 0, currentOp.PreparedBytes.Length);
@@ -2203,7 +2204,7 @@ namespace Connection.S7
                 }
                 // The last open block is written after the loop ends.
                 if (currentPackedOpsInfo.Any()) // Process any remaining block
-                    ProcessBlock(currentDb, currentPackedOpsInfo, currentPackedData.ToArray(), isAsync, unawitedTasksInDb, ref successCount);
+                    ProcessBlock(currentDb, currentPackedOpsInfo, currentPackedData.ToArray(), isAsync, unawitedTasksInDb, AddSuccesses);
 
                 currentPackedData.Dispose();
                 // In async mode every block write of this DB finishes before the next DB starts.
@@ -2215,7 +2216,7 @@ namespace Connection.S7
         /// <summary>
         /// 内部辅助方法，用于同步或异步写入一个逻辑块。
         /// </summary>
-        private void ProcessBlock(int db, List<WriteOperationItem> blockOperations, byte[] dataToWrite, bool isAsync, List<Task> tasks, ref int successCount)
+        private void ProcessBlock(int db, List<WriteOperationItem> blockOperations, byte[] dataToWrite, bool isAsync, List<Task> tasks, Action<int> addSuccesses)
         {
             // An empty block writes nothing.
             if (!blockOperations.Any() || dataToWrite.Length == 0) return; // Ensure there is something to write
@@ -2223,8 +2224,8 @@ namespace Connection.S7
             // The block starts at the first op's offset; the ops were sorted and packed without
             // gaps, so each op's bytes line up with its address.
             int blockStartAddress = blockOperations.First().AbsoluteByteOffset;
-
-            int localSuccessCount = successCount;
+            // A copy, since the caller clears and reuses its list while an async write may still run.
+            blockOperations = blockOperations.ToList();
 
             Action writeActionInBlock = () =>
             {
@@ -2237,7 +2238,8 @@ namespace Connection.S7
                     {
                         blockOperations[i].Node.RaiseWriteSucceeded(blockOperations[i].ValueToAttempt);
                     }
-                    Interlocked.Add(ref localSuccessCount, blockOperations.Count);
+                    // Counted inside the write, so in async mode the count arrives when the task ends.
+                    addSuccesses(blockOperations.Count);
                 }
                 catch (Exception ex)
                 {
@@ -2252,8 +2254,6 @@ namespace Connection.S7
 
             if (isAsync) tasks.Add(Task.Run(writeActionInBlock));
             else writeActionInBlock();
-
-            successCount = localSuccessCount; // Update ref parameter
         }
 
         /// <summary>

@@ -170,9 +170,9 @@ public class S7PlcDb
     /// <returns>读取的byte值</returns>
     public byte ReadByte(string offset)
     {
-        var (start, length) = Utils.SplitOffset(offset);
-        var bytes = _netplc.ReadBytes(DataType.DataBlock, _id, start, length);
-        return bytes[length];
+        var start = int.Parse(offset.Split('.')[0]);
+        var bytes = _netplc.ReadBytes(DataType.DataBlock, _id, start, 1);
+        return bytes[0];
     }
 
     /// <summary>
@@ -184,10 +184,9 @@ public class S7PlcDb
     public double ReadDouble(string offset)
     {
         if (!_netplc.IsConnected) return 0.0;
-        // The 8 bytes are converted in host byte order with no reordering. WriteDouble uses the
-        // same order, so the two methods match each other.
+        // The PLC holds LReal big-endian, as WriteDouble writes it.
         var bytes = _netplc.ReadBytes(DataType.DataBlock, _id, int.Parse(offset), 8);
-        var value = BitConverter.ToDouble(bytes, 0);
+        var value = Utils.GetDouble(bytes, 0);
         return value;
     }
 
@@ -306,9 +305,8 @@ public class S7PlcDb
     
     public T? ReadValue<T>(string offset, int? length = null)
     {
-        // The cast fails if T does not match the type ReadValue chose. With no type name passed
-        // in, that type is object, which throws.
-        return (T?)ReadValue(offset, length);
+        // The TIA name of T picks the read; a T that TypeMap lacks is not supported.
+        return (T?)ReadValue(offset, length, TypeHelper.TypeMap.FirstOrDefault(m => m.Item2 == typeof(T)).Item1);
     }
 
     /// <summary>
@@ -334,6 +332,7 @@ public class S7PlcDb
         int count = int.Parse(lengthObj.ToString()!); // 字符串字节数 
         // 3. 读取字符串数据块: 从 offset+2 开始读取 count 个字节
         byte[] buffer = _netplc.ReadBytes(DataType.DataBlock, _id, offset + 2, count);
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
         // 4. 逐字节解析，处理 ASCII 和 双字节字符
         for (int i = 0; i < count; i++)
@@ -343,8 +342,7 @@ public class S7PlcDb
             {
                 // 将两个字节转换为GB2312编码的字符
                 var charBytes = new byte[] { buffer[i], buffer[i + 1] };
-                // On .NET, "GB2312" only resolves after the code-pages encoding provider has been
-                // registered.
+                // On .NET, "GB2312" only resolves once the code-pages provider is registered, as above.
                 string gb2312Char = HttpUtility.UrlDecode(HttpUtility.UrlEncode(charBytes),
                     Encoding.GetEncoding("GB2312"));
                 str += gb2312Char;
@@ -810,8 +808,9 @@ public class S7PlcDb
     public void WriteDouble(string offset, double value)
     {
         if (!_netplc.IsConnected) return;
-        // The bytes are written in host order, matching the order ReadDouble reads.
+        // Big-endian, the PLC's order, which ReadDouble reads.
         byte[] bytes = BitConverter.GetBytes(value);
+        if (BitConverter.IsLittleEndian) Array.Reverse(bytes);
         // 将字节数组写入 PLC
         _netplc.WriteBytes(DataType.DataBlock, _id, int.Parse(offset), bytes);
     }

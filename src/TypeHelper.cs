@@ -28,7 +28,7 @@ public static class TypeHelper
         ("int", typeof(short), VarType.Int, 2), // S7 Int (signed word)
         ("dint", typeof(int), VarType.DInt, 4), // S7 DInt (signed dword)
         ("usint", typeof(byte), VarType.Byte, 1), // S7 USInt (unsigned byte)
-        ("uint", typeof(uint), VarType.DWord, 4), // S7 UInt (unsigned WORD)
+        ("uint", typeof(ushort), VarType.Word, 2), // S7 UInt (unsigned WORD)
         ("udint", typeof(uint), VarType.DWord, 4), // S7 UDInt (unsigned DWORD)
         ("real", typeof(float), VarType.Real, 4), // S7 Real
         ("lreal", typeof(double), VarType.LReal, 8), // S7 LReal

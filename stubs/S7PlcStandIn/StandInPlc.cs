@@ -76,7 +76,8 @@ public sealed class StandInPlc : IDisposable
                     }
                     _clients.Add(client);
                 }
-                _ = Task.Run(() => Serve(client));
+                // A thread of its own for each connection, which blocks on its reads.
+                new Thread(() => Serve(client)) { IsBackground = true }.Start();
             }
         }
         catch (Exception) when (_listener != listener)
