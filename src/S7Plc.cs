@@ -206,15 +206,9 @@ namespace Connection.S7
                 var status = await _plc.ReadStatusAsync();
                 if (status != _status)
                 {
-                    // _status is 0 only before the first successful read, so UpdatePlcStatus and
-                    // its events run on that first read; later changes only update _status, which
-                    // IsRunning reads directly.
-                    var isFirstRead = _status == 0;
+                    // Every change of the status byte is stored and raises the status events.
                     _status = status;
-                    if (isFirstRead)
-                    {
-                        UpdatePlcStatus();
-                    }
+                    UpdatePlcStatus();
                 }
             }
             catch (Exception ex)
@@ -1024,9 +1018,9 @@ namespace Connection.S7
             // 初始化定时器
             this.InitTimer();
             // The poll timer starts before Open, so it is already running even if Open throws; the
-            // cached flag is only set once Open returns.
+            // cached flag is only set once Open returns, by the poll's handler, which raises Connected.
             _plc.Open();
-            _connected = _plc.IsConnected;
+            HandleConnectionStateChangeAsync(_plc.IsConnected).GetAwaiter().GetResult();
         }
 
         /// <summary>
@@ -1050,7 +1044,7 @@ namespace Connection.S7
                 // leads to the TimeoutException below.
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(timeoutSeconds));
                 await _plc.OpenAsync(cts.Token);
-                _connected = _plc.IsConnected;
+                await HandleConnectionStateChangeAsync(_plc.IsConnected);
             }
             catch (OperationCanceledException)
             {

@@ -83,7 +83,8 @@ public class S7PlcDb
                         // The value is cached before the callback runs, so the next tick compares
                         // against it even if the callback throws.
                         _cachedValues[key] = val;
-                        wm.Callback(val);
+                        wm.Callback?.Invoke(val);
+                        foreach (var cb in wm.Callbacks.ToArray()) cb(val);
                     }
                     finally
                     {

@@ -11,6 +11,13 @@ public abstract class PlcTestBase : IDisposable
 {
     private static int _addresses;
 
+    static PlcTestBase()
+    {
+        // Each test runs a PLC whose poll, watch and heartbeat timers block pool threads on I/O, many
+        // tests side by side; more threads from the start keep them from waiting on one another.
+        ThreadPool.SetMinThreads(32, 32);
+    }
+
     protected readonly S7PlcConfig Config;
     protected readonly StandInPlc StandIn;
     protected readonly S7Plc Plc;
@@ -44,6 +51,8 @@ public abstract class PlcTestBase : IDisposable
 
     public void Dispose()
     {
+        // Disconnected first, so the heartbeat, ready and watch timers that outlive the S7Plc idle.
+        Plc.Disconnect();
         Config.DisposePlc();
         StandIn.Dispose();
     }
