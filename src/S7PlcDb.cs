@@ -343,7 +343,8 @@ public class S7PlcDb
             {
                 // 将两个字节转换为GB2312编码的字符
                 var charBytes = new byte[] { buffer[i], buffer[i + 1] };
-                // On .NET, "GB2312" only resolves once the code-pages provider is registered, as above.
+                // On .NET, "GB2312" only resolves after the code-pages encoding provider has been
+                // registered.
                 string gb2312Char = HttpUtility.UrlDecode(HttpUtility.UrlEncode(charBytes),
                     Encoding.GetEncoding("GB2312"));
                 str += gb2312Char;

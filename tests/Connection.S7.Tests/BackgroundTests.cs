@@ -180,18 +180,22 @@ public class BackgroundTests : PlcTestBase
     }
 
     [Fact]
-    public void ReadyStatus_Disconnected_ReadsFalseAndWritesNothing()
+    public void Disconnected_TimersIdle_AndReadyReadsFalse()
     {
         var ready = S7PlcNode.Create("Ready", "Bool", 1, "80.0");
+        var heartbeats = new ConcurrentQueue<bool>();
         Db1[80] = 1;
         Plc.Disconnect();
 
         Assert.False(Plc.GetReadyStatus(ready));
         Plc.SetReadyStatus(S7PlcNode.Create("Other", "Bool", 1, "81.0"));
         Plc.UseReadyStatus(ready, false);
-        Thread.Sleep(300);
+        Plc.UseHeartbeat(S7PlcNode.Create("Heartbeat", "Bool", 1, "82.0"), heartbeats.Enqueue);
+        Plc.Watch(S7PlcNode.Create("Level", "Int", 1, "84"), v => _seen.Enqueue(v));
+        WaitFor(() => heartbeats.Count >= 2);
 
-        Assert.Equal(1, Db1[80]);
-        Assert.Equal(0, Db1[81]);
+        Assert.All(heartbeats, Assert.False);
+        Assert.Equal(new byte[] { 1, 0, 0 }, Db1[80..83]);
+        Assert.Empty(_seen);
     }
 }
