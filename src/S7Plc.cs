@@ -253,7 +253,8 @@ namespace Connection.S7
             // its 3 s timeout, it gives up after roughly 40 s.
             while (!_connected && _autoReconnect && _reconnectionAttempts < MAX_RECONNECTION_ATTEMPTS)
             {
-                _reconnectionAttempts++;
+                // Kept here, since a successful connect sets _reconnectionAttempts back to 0.
+                var attempt = ++_reconnectionAttempts;
 
                 try
                 {
@@ -267,7 +268,7 @@ namespace Connection.S7
 
                     if (_connected)
                     {
-                        Console.WriteLine($"重连成功，尝试次数：{_reconnectionAttempts}");
+                        Console.WriteLine($"重连成功，尝试次数：{attempt}");
                         break;
                     }
                 }
@@ -1156,15 +1157,18 @@ namespace Connection.S7
         /// <param name="disposing">是否正在释放托管资源</param>
         protected virtual void Dispose(bool disposing)
         {
-            // Repeated calls do nothing; the flag is set last, after the timer, semaphore and Plc
-            // have been disposed.
+            // Repeated calls do nothing; the flag is set last, after the timers, semaphore and Plc
+            // have been disposed and the link is marked closed.
             if (_disposed) { return; }
 
             if (disposing)
             {
                 _timer?.Dispose();
+                _heartbeatTimer?.Dispose();
+                _readyTimer?.Dispose();
                 _connectionSemaphore.Dispose();
                 ((IDisposable)_plc)?.Dispose();
+                _connected = false;
             }
 
             _disposed = true;

@@ -86,6 +86,12 @@ public class S7PlcDb
                         wm.Callback?.Invoke(val);
                         foreach (var cb in wm.Callbacks.ToArray()) cb(val);
                     }
+                    catch (Exception ex)
+                    {
+                        // A failed read (the PLC dropped) or a throwing callback is reported, and
+                        // the later ticks go on.
+                        Console.WriteLine("监控异常" + ex.Message);
+                    }
                     finally
                     {
                         // The release is in finally so that a failed read or callback does not

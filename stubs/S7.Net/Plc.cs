@@ -1,6 +1,6 @@
 // Part of the replacement for the S7.Net library (the S7netplus package), which no registry here
 // serves: a PLC client with only the members that Connection.S7 calls, written from those callers.
-// It speaks the S7 subset of shared/s7-subset.md over ISO-on-TCP on port 102: the COTP connect,
+// It speaks a subset of S7 over ISO-on-TCP on port 102: the COTP connect,
 // setup communication, Read Var and Write Var on data blocks, and the CPU status from SZL 0x0424.
 using System.Buffers.Binary;
 using System.Collections;

@@ -1,5 +1,5 @@
-// A plain stand-in for a Siemens S7 PLC, for tests and tries: no real device is here. It answers the
-// S7 subset of shared/s7-subset.md on <ip>:102 from data blocks held as byte arrays: the COTP
+// A plain stand-in for a Siemens S7 PLC, for tests and tries: no real device is here. It answers a
+// subset of S7 on <ip>:102 from data blocks held as byte arrays: the COTP
 // connect, setup communication (PDU at most 240), Read Var and Write Var of bytes and bits, and
 // the CPU status from SZL 0x0424.
 using System.Buffers.Binary;

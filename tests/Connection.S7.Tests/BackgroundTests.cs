@@ -56,6 +56,25 @@ public class BackgroundTests : PlcTestBase
     }
 
     [Fact]
+    public void Watch_GoesOnThroughAnOutage_WithAutoReconnection()
+    {
+        Plc.UseAutoReconnection(true, TimeSpan.FromMilliseconds(200));
+        WaitFor(() => Plc.IsRunning);
+
+        // ticks more often than the status poll, so a read is first to meet the dropped link
+        Plc.DB(1).Watch(new WatchModel("92", "Int", v => _seen.Enqueue(v)) { Interval = 10 });
+        Plc.Watch(S7PlcNode.Create("Level", "Int", 1, "94"), _ => throw new InvalidOperationException("callback"));
+        WaitFor(() => _seen.Count == 1);
+        StandIn.SwitchOff();
+        WaitFor(() => !Plc.IsConnected);
+        StandIn.SwitchOn();
+        WaitFor(() => Plc.IsConnected);
+        SetInt(92, 9);
+
+        WaitFor(() => _seen.Contains((short)9));
+    }
+
+    [Fact]
     public void DbWatch_FiresOnChangesWhileRunningOnly_AndStopsAfterUnWatch()
     {
         var model = new WatchModel("20.1", "Bool", v => _seen.Enqueue(v));

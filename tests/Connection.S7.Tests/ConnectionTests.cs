@@ -87,13 +87,25 @@ public class ConnectionTests() : PlcTestBase(connect: false)
     }
 
     [Fact]
-    public void Dispose_ClosesTheLink()
+    public void GetPlc_AfterAnIpChange_DisposesTheOldPlc_AndEndsItsTimers()
     {
+        var beats = new ConcurrentQueue<bool>();
         Plc.Connect();
+        WaitFor(() => Plc.IsRunning);
+        Plc.UseHeartbeat(S7PlcNode.Create("Heartbeat", "Bool", 1, "0.0"), beats.Enqueue);
+        Plc.UseReadyStatus(S7PlcNode.Create("Ready", "Bool", 1, "0.1"));
+        WaitFor(() => beats.Contains(true));
 
-        Plc.Dispose();
+        Config.Ip = NextAddress();
+        Assert.NotSame(Plc, Config.GetPlc());
 
+        Assert.False(Plc.IsConnected);
         Assert.False(Plc.GetPlc().IsConnected);
+        // lets a tick that began before the Dispose finish
+        Thread.Sleep(200);
+        var count = beats.Count;
+        Thread.Sleep(700);
+        Assert.Equal(count, beats.Count);
     }
 
     [Fact]
