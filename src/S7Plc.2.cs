@@ -170,15 +170,9 @@ namespace Connection.S7
                 var status = await _plc.ReadStatusAsync();
                 if (status == _status) return;
 
-                // Status events fire only on the first transition away from the initial 0. Later
-                // status changes update _status silently.
-                var wasStatusUndefined = _status == 0;
+                // Every change of the status byte is stored and raises the status events.
                 _status = status;
-
-                if (wasStatusUndefined)
-                {
-                    UpdatePlcStatus();
-                }
+                UpdatePlcStatus();
             }
             catch (Exception ex)
             {
@@ -213,7 +207,8 @@ namespace Connection.S7
             // Retries stop on connect, when auto reconnect is turned off, or after 10 attempts.
             while (!_connected && _autoReconnect && _reconnectionAttempts < MAX_RECONNECTION_ATTEMPTS)
             {
-                _reconnectionAttempts++;
+                // Kept here, since a successful connect sets _reconnectionAttempts back to 0.
+                var attempt = ++_reconnectionAttempts;
 
                 try
                 {
@@ -224,7 +219,7 @@ namespace Connection.S7
 
                     if (_connected)
                     {
-                        Console.WriteLine($"重连成功，尝试次数：{_reconnectionAttempts}");
+                        Console.WriteLine($"重连成功，尝试次数：{attempt}");
                         break;
                     }
                 }
@@ -931,8 +926,9 @@ currentNode.Offset
         {
             InitTimer();
             _plc.Open();
-            // The flag is taken from the library's own state, not assumed from a successful Open.
-            _connected = _plc.IsConnected;
+            // The flag is taken from the library's own state, not assumed from a successful Open,
+            // through the poll's handler, which raises Connected and resets the attempt counter.
+            HandleConnectionStateChangeAsync(_plc.IsConnected).GetAwaiter().GetResult();
         }
         /// <summary>
         /// 异步连接到PLC，带有超时控制
@@ -962,7 +958,7 @@ currentNode.Offset
                 // OperationCanceledException and is turned into TimeoutException.
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(timeoutSeconds));
                 await _plc.OpenAsync(cts.Token);
-                _connected = _plc.IsConnected;
+                await HandleConnectionStateChangeAsync(_plc.IsConnected);
             }
             catch (OperationCanceledException)
             {
@@ -1041,13 +1037,15 @@ currentNode.Offset
 
         protected virtual void Dispose(bool disposing)
         {
-            // Dispose is idempotent. Only the polling timer, the semaphore and the Plc object are
-            // released here.
+            // Dispose is idempotent. The polling, heartbeat and ready timers, the semaphore and
+            // the Plc object are released here.
             if (_disposed) return;
 
             if (disposing)
             {
                 _timer?.Dispose();
+                _heartbeatTimer?.Dispose();
+                _readyTimer?.Dispose();
                 _connectionSemaphore.Dispose();
                 ((IDisposable)_plc)?.Dispose();
             }
@@ -1061,6 +1059,7 @@ currentNode.Offset
         /// <param name="cb">每次执行时返回当前心跳状态的回调</param>
         public void UseHeartbeat(S7PlcNode heartbeatNode, HeartbeatCallback? cb = null)
         {
+            _heartbeatTimer?.Dispose();
             _heartbeatTimer = new Timer((object? state) =>
             {
                 // While disconnected or stopped, the callback reports false and nothing is
@@ -1100,6 +1099,7 @@ currentNode.Offset
             // The timer writes CurrentReadyStatus every 500 ms, so SetReadyStatus(bool) takes
             // effect on the next tick.
             CurrentReadyStatus = ready;
+            _readyTimer?.Dispose();
             _readyTimer = new Timer((object? state) =>
             {
                 try
@@ -1213,8 +1213,8 @@ currentNode.Offset
 
             if (csType == typeof(bool))
             {
-                // For bools, read enough bytes to cover all the bits.
-                totalLengthToRead = (numberOfNodes + 7) / 8; // Number of bytes needed for the bits
+                // For bools, read enough bytes to cover all the bits, from the start bit on.
+                totalLengthToRead = (startBitOffset + numberOfNodes + 7) / 8; // Number of bytes needed for the bits
             }
             else
             {
@@ -1271,9 +1271,9 @@ currentNode.Offset
                     {
                         if (csType == typeof(bool))
                         {
-                            // For bools, read the individual bit based on its sequence index
-                            int byteIndex = i / 8;
-                            int bitIndex = i % 8;
+                            // For bools, read the bit at its sequence index after the start bit
+                            int byteIndex = (startBitOffset + i) / 8;
+                            int bitIndex = (startBitOffset + i) % 8;
                             if (byteIndex < bytesRead.Length)
                             {
                                 value = Utils.GetBit(bytesRead, byteIndex, bitIndex);

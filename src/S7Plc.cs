@@ -1188,7 +1188,9 @@ namespace Connection.S7
         public void UseHeartbeat(S7PlcNode heartbeatNode, HeartbeatCallback cb = null)
         {
             // Runs every 500 ms, starting at once; while the link is down or the CPU is not
-            // running, the callback gets false and nothing is written.
+            // running, the callback gets false and nothing is written. A timer from an earlier call
+            // is ended first.
+            _heartbeatTimer?.Dispose();
             _heartbeatTimer = new System.Threading.Timer((state) =>
             {
                 if (!this.IsConnected || !this.IsRunning)
@@ -1245,7 +1247,8 @@ namespace Connection.S7
         {
             CurrentReadyStatus = ready;
             // The ready bit is rewritten every 500 ms, so a value changed on the PLC side is
-            // restored on the next tick while connected.
+            // restored on the next tick while connected. A timer from an earlier call is ended first.
+            _readyTimer?.Dispose();
             _readyTimer = new System.Threading.Timer((state) =>
             {
                 try
@@ -1364,9 +1367,9 @@ namespace Connection.S7
             // 5. Calculate total read length and get element size
             if (elementCSharpType == typeof(bool))
             {
-                // Bools are packed eight per byte, rounded up: 10 items need (10 + 7) / 8 = 2
-                // bytes.
-                totalReadLength = (numberOfItems + 7) / 8; // Number of bytes needed for numberOfItems bits
+                // Bools are packed eight per byte from the start bit, rounded up: 10 items from
+                // bit 0 need (0 + 10 + 7) / 8 = 2 bytes.
+                totalReadLength = (bitOffsetForBool + numberOfItems + 7) / 8; // Number of bytes needed for numberOfItems bits
             }
             else
             {
@@ -1416,8 +1419,8 @@ namespace Connection.S7
                         if (elementCSharpType == typeof(bool))
                         {
                             // Calculate the actual byte and bit index within the 'rawData' array for the current bool item.
-                            int absoluteBitIndex = i; // Current item's bit index from the start of the group's bit sequence.
-                            // Item 9 lands in byte 9 / 8 = 1 at bit 9 % 8 = 1.
+                            int absoluteBitIndex = bitOffsetForBool + i; // Current item's bit index from bit 0 of the first byte.
+                            // From bit 0, item 9 lands in byte 9 / 8 = 1 at bit 9 % 8 = 1.
                             int byteIndexInFirstBit = absoluteBitIndex / 8; // How many bytes deep into 'rawData' this bit's byte is.
                             int bitPositionInByte = absoluteBitIndex % 8;   // The 0-7 position of this bit within 'rawData[byteIndexInFirstBit]'.
 
@@ -2089,7 +2092,7 @@ namespace Connection.S7
                 // Null keys are skipped without any event or error.
                 if (entry.Key == null) continue;
                 var (dataBytes, absOffset, bitOffset, prepErr) = _PrepareNodeDataForWrite(entry.Key, entry.Value);
-                var op = new WriteOperationItem(entry.Key, entry.Value, dataBytes, absOffset, bitOffset, prepErr);
+                var op = new WriteOperationItem(entry.Key, entry.Value ?? entry.Key.Value, dataBytes, absOffset, bitOffset, prepErr);
                 operationsToPerform.Add(op);
                 // A node whose value cannot be converted is reported, gets its WriteFailed event,
                 // and is left out of everything that follows.

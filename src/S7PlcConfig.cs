@@ -26,7 +26,7 @@ public class S7PlcConfig : BaseConfig
 
     public override int GetHashCode()
     {
-        return HashCode.Combine(Name, Type, Ip, Rack, Slot, Nodes);
+        return HashCode.Combine(Name, Type, Ip, Rack, Slot);
     }
 
     public string Name
@@ -181,7 +181,7 @@ public class S7PlcConfig : BaseConfig
         foreach (var newNode in otherConfig.Nodes)
         {
             // 使用 FirstOrDefault 简化并优化查找逻辑
-            var existingNode = Nodes.FirstOrDefault(n => n.Title == newNode.Title);
+            var existingNode = Nodes.FirstOrDefault(n => string.Equals(n.Title, newNode.Title, StringComparison.OrdinalIgnoreCase));
 
             if (existingNode != null)
             {

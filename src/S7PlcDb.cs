@@ -30,7 +30,7 @@ public class S7PlcDb
     /// has at most one watch.
     /// </summary>
     private readonly Dictionary<string, System.Threading.Timer> _watchTimers;
-    private readonly Dictionary<string, object?> _cachedValues;
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, object?> _cachedValues;
     //semaphore 是一个信号量。
     private readonly SemaphoreSlim _semaphore = new(1, 1);
 
@@ -41,7 +41,7 @@ public class S7PlcDb
         _id = id;
         _watchCallbacks = [];
         _watchTimers = [];
-        _cachedValues = [];
+        _cachedValues = new();
         // The dictionaries are still empty here, so this call starts no timers. Timers start when
         // Watch is called.
         InitWatch();
@@ -295,9 +295,9 @@ public class S7PlcDb
         int hour = bytes[5];                       // 小时
         int minute = bytes[6];                     // 分钟
         int second = bytes[7];                     // 秒
-        // The nanosecond field is read in host byte order. Dividing by 1,000,000 gives
+        // The nanosecond field is big-endian, as the PLC stores it. Dividing by 1,000,000 gives
         // milliseconds, so 500,000,000 becomes 500 ms.
-        int nanosec = BitConverter.ToInt32(bytes, 8); // 纳秒(4字节)
+        int nanosec = Utils.GetInt(bytes, 8); // 纳秒(4字节)
 
         return new DateTime(year, month, day, hour, minute, second, nanosec / 1000000);
     }
@@ -846,8 +846,9 @@ public class S7PlcDb
             bytes[5] = (byte)value.Hour;
             bytes[6] = (byte)value.Minute;
             bytes[7] = (byte)value.Second;
-            // The largest value, 999 * 1,000,000 = 999,000,000, fits in an int.
-            Buffer.BlockCopy(BitConverter.GetBytes(value.Millisecond * 1000000), 0, bytes, 8, 4);
+            // The largest value, 999 * 1,000,000 = 999,000,000, fits in an int; it is stored
+            // big-endian, as the PLC reads it.
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(bytes.AsSpan(8), value.Millisecond * 1000000);
             _netplc.WriteBytes(DataType.DataBlock, _id, int.Parse(offset), bytes);
             return true;
         }
@@ -971,7 +972,7 @@ public class S7PlcDb
             timer.Dispose();
             _watchTimers.Remove(model.Offset);
             _watchCallbacks.Remove(model.Offset);
-            _cachedValues.Remove(model.Offset);
+            _cachedValues.TryRemove(model.Offset, out _);
         }
     }
 }

@@ -231,7 +231,10 @@ public class S7PlcNode : INotifyPropertyChanged, ICloneable, IEquatable<S7PlcNod
     public object Clone()
     {
         // MemberwiseClone创建一个新对象，然后将当前对象的非静态字段复制到该新对象。
-        return MemberwiseClone();
+        // The copy starts without the subscribers of this node's events.
+        var clone = (S7PlcNode)MemberwiseClone();
+        clone.WriteSucceeded = null; clone.WriteFailed = null; clone.PropertyChanged = null;
+        return clone;
     }
 
     /// <summary>

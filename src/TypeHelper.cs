@@ -24,7 +24,7 @@ public static class TypeHelper
         ("byte", typeof(byte), VarType.Byte, 1), // S7 Byte
         ("word", typeof(ushort), VarType.Word, 2), // S7 Word
         ("dword", typeof(uint), VarType.DWord, 4), // S7 DWord
-        ("sint", typeof(sbyte), VarType.Int, 1), // S7 SInt (signed byte)
+        ("sint", typeof(sbyte), VarType.Byte, 1), // S7 SInt (signed byte)
         ("int", typeof(short), VarType.Int, 2), // S7 Int (signed word)
         ("dint", typeof(int), VarType.DInt, 4), // S7 DInt (signed dword)
         ("usint", typeof(byte), VarType.Byte, 1), // S7 USInt (unsigned byte)
@@ -33,7 +33,7 @@ public static class TypeHelper
         ("real", typeof(float), VarType.Real, 4), // S7 Real
         ("lreal", typeof(double), VarType.LReal, 8), // S7 LReal
         ("string", typeof(string), VarType.String, 255), // S7 String
-        ("char", typeof(char), VarType.S7String, 2), // S7 Char
+        ("char", typeof(char), VarType.Byte, 1), // S7 Char
         ("time", typeof(TimeSpan), VarType.Timer, 8), // S7 Time
         ("date", typeof(DateTime), VarType.DateTime, 8), // S7 Date
         ("time_of_day", typeof(TimeSpan), VarType.DateTime, 8), // S7 Time_Of_Day

@@ -144,15 +144,14 @@ public static class Utils
     {
         // Header is [max][actual] followed by the data. "AB" with length 10 gives {10, 2, 0x41,
         // 0x42}. Convert.ToByte throws OverflowException for counts above 255, and a null string
-        // throws.
+        // throws. The actual length counts the encoded bytes.
         var iMax = length;
-        var iMin = myString.Length;
+        var iMin = Encoding.Default.GetByteCount(myString);
         var bytes = Encoding.Default.GetBytes(myString);
         var aBytes = new byte[iMin + 2];
         aBytes[0] = Convert.ToByte(iMax);
         aBytes[1] = Convert.ToByte(iMin);
-        // Copies myString.Length bytes from the encoded data. This relies on one byte per
-        // character, while Encoding.Default on .NET 7 is UTF-8.
+        // Copies all the encoded data; Encoding.Default is UTF-8, so a character may take several bytes.
         for (var c = 2; c < aBytes.Length; c++) aBytes[c] = bytes[c - 2];
         return aBytes;
     }
@@ -166,9 +165,9 @@ public static class Utils
         var myStrBuffer = Encoding.Default.GetBytes(str);
     
         // 组合字符串的字节数组和特定的字节值
-        myStrBuffer = new byte[] { Convert.ToByte(254), Convert.ToByte(str.Length) }.Concat(myStrBuffer)
+        myStrBuffer = new byte[] { Convert.ToByte(254), Convert.ToByte(myStrBuffer.Length) }.Concat(myStrBuffer)
                                                                                     .ToArray();
-        // The max-length byte is always 254 and the second byte is the character count. "AB" gives
+        // The max-length byte is always 254 and the second byte is the byte count. "AB" gives
         // {254, 2, 0x41, 0x42}.
         return myStrBuffer;
     }

@@ -135,6 +135,14 @@ public class BackgroundTests : PlcTestBase
         WaitFor(() => _seen.Count >= 2);
         Assert.All(_seen, v => Assert.Equal(false, v));
         Assert.Equal(bit, Bit(40, 0));
+
+        // a second call takes the place of the first
+        var second = new ConcurrentQueue<bool>();
+        Plc.UseHeartbeat(node, second.Enqueue);
+        Thread.Sleep(100);
+        var count = _seen.Count;
+        WaitFor(() => second.Count >= 2);
+        Assert.Equal(count, _seen.Count);
     }
 
     [Fact]
@@ -180,6 +188,13 @@ public class BackgroundTests : PlcTestBase
 
         Plc.SetReadyStatus(other);
         Assert.True(Bit(61, 0));
+
+        // a second call takes the place of the first
+        Plc.UseReadyStatus(other);
+        Thread.Sleep(100);
+        Db1[60] = 0;
+        Thread.Sleep(700);
+        Assert.False(Bit(60, 2));
     }
 
     [Fact]

@@ -39,10 +39,15 @@ public class BulkTests : PlcTestBase
         bytes.CopyTo(Db1, 30);
         byte[] real = [0x3F, 0xC0, 0x00, 0x00];
         real.CopyTo(Db1, 40);
+        Db1[50] = 0b0100_0000;
+        Db1[51] = 0b0000_0001;
         var plcStruct = new S7PlcNodeStruct("Motor");
         plcStruct.AddNode(Node("A", "int", 1, "30"));
         plcStruct.AddNode(Node("B", "int", 1, "32"));
         plcStruct.AddNode(Node("Ratio", "real", 1, "40"));
+        plcStruct.AddNode(Node("F1", "bool", 1, "50.6"));
+        plcStruct.AddNode(Node("F2", "bool", 1, "50.7"));
+        plcStruct.AddNode(Node("F3", "bool", 1, "51.0"));
         plcStruct.AddNode(Node("Broken", "int", 1, "x"));
 
         var result = Plc.ReadStruct(plcStruct);
@@ -50,6 +55,7 @@ public class BulkTests : PlcTestBase
         Assert.Equal((short)1, result["A"]);
         Assert.Equal((short)2, result["B"]);
         Assert.Equal(1.5f, result["Ratio"]);
+        Assert.Equal([true, false, true], new[] { "F1", "F2", "F3" }.Select(t => result[t]));
         Assert.Null(result["Broken"]);
     }
 
@@ -143,8 +149,11 @@ public class BulkTests : PlcTestBase
     {
         var a = Node("A", "uint", 1, "450", 1);
         var b = Node("B", "lreal", 1, "460", 1.0);
+        var flag = Node("Flag", "bool", 1, "452.2", true);
 
-        Assert.Equal(1, Plc.WriteNodes(new Dictionary<S7PlcNode, object> { [a] = 500 }));
+        // null stands for the node's own Value
+        Assert.Equal(2, Plc.WriteNodes(new Dictionary<S7PlcNode, object> { [a] = 500, [flag] = null! }));
+        Assert.Equal(0b100, Db1[452]);
         Assert.Equal(1, await Plc.WriteNodesAsync(new Dictionary<S7PlcNode, object> { [b] = 2.5 }));
 
         Assert.Equal(new byte[] { 0x01, 0xF4 }, Db1[450..452]);

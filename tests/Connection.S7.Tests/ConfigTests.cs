@@ -50,6 +50,8 @@ public class ConfigTests
     public void Clone_IsDeep()
     {
         var source = WithNodes("Motor");
+        var changes = 0;
+        source.Nodes[0].PropertyChanged += (_, _) => changes++;
 
         var clone = source.Clone();
         clone.Nodes[0].Offset = "99";
@@ -57,6 +59,7 @@ public class ConfigTests
 
         Assert.Equal("0", source.Nodes[0].Offset);
         Assert.Equal("plc", source.Name);
+        Assert.Equal(0, changes);
     }
 
     [Fact]

@@ -25,6 +25,9 @@ public class HelperTests
         Assert.Equal((typeof(float), VarType.Real), TypeHelper.ConvertTiaTypeToTypes("REAL"));
         Assert.Equal(typeof(ushort), TypeHelper.ConvertTiaTypeToCSharpType("UInt"));
         Assert.Equal(VarType.Word, TypeHelper.ConvertTiaTypeToVarType("uint"));
+        Assert.Equal(VarType.Byte, TypeHelper.ConvertTiaTypeToVarType("sint"));
+        Assert.Equal((typeof(char), VarType.Byte), TypeHelper.ConvertTiaTypeToTypes("char"));
+        Assert.Equal(1, TypeHelper.GetTypeLength("char"));
         Assert.Equal((typeof(object), VarType.String), TypeHelper.ConvertTiaTypeToTypes("unknown"));
         Assert.Null(TypeHelper.ConvertTiaTypeToCSharpType(null!));
         Assert.Throws<ArgumentException>(() => TypeHelper.ConvertTiaTypeToTypes(""));
@@ -60,6 +63,9 @@ public class HelperTests
     {
         Assert.Equal(new byte[] { 10, 2, 0x41, 0x42 }, Utils.ConvertStringToByteArray("AB", 10));
         Assert.Equal(new byte[] { 254, 2, 0x41, 0x42 }, Utils.GetPLCStringByteArray("AB"));
+        // the lengths count UTF-8 bytes
+        Assert.Equal(new byte[] { 10, 3, 0x41, 0xC3, 0xA9 }, Utils.ConvertStringToByteArray("Aé", 10));
+        Assert.Equal(new byte[] { 254, 3, 0x41, 0xC3, 0xA9 }, Utils.GetPLCStringByteArray("Aé"));
         Assert.Equal(new byte[] { 0x01, 0xFC, 0x00, 0x01, 0x00, 0x41 }, Utils.GetPLCWStringByteArray("A"));
         Assert.Equal(new byte[] { 3, 3, 0x48, 0x45, 0x4C }, Utils.ConvertToS7StringByteArray("HELLO", 3));
         Assert.Equal(254, Utils.ConvertToS7StringByteArray("A", 300)[0]);

@@ -55,7 +55,8 @@ public class ReadWriteTests : PlcTestBase
 
         Assert.True(await Plc.WriteNodeAsync(node, stamp));
 
-        Assert.Equal(new byte[] { 0x07, 0xE8, 5, 6, 1, 7, 8, 9 }, Db1[40..48]);
+        // 123 ms as 123,000,000 ns, big-endian
+        Assert.Equal(new byte[] { 0x07, 0xE8, 5, 6, 1, 7, 8, 9, 0x07, 0x54, 0xD4, 0xC0 }, Db1[40..52]);
         node.Type = "Date_And_Time";
         Assert.Equal(stamp, Plc.ReadNode<DateTime>(node));
     }
