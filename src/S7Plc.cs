@@ -1019,7 +1019,8 @@ namespace Connection.S7
             // 初始化定时器
             this.InitTimer();
             // The poll timer starts before Open, so it is already running even if Open throws; the
-            // cached flag is only set once Open returns, by the poll's handler, which raises Connected.
+            // cached flag is only set once Open returns, by the poll's handler, which raises
+            // Connected.
             _plc.Open();
             HandleConnectionStateChangeAsync(_plc.IsConnected).GetAwaiter().GetResult();
         }
@@ -1247,7 +1248,8 @@ namespace Connection.S7
         {
             CurrentReadyStatus = ready;
             // The ready bit is rewritten every 500 ms, so a value changed on the PLC side is
-            // restored on the next tick while connected. A timer from an earlier call is ended first.
+            // restored on the next tick while connected. A timer from an earlier call is ended
+            // first.
             _readyTimer?.Dispose();
             _readyTimer = new System.Threading.Timer((state) =>
             {
@@ -2225,7 +2227,8 @@ namespace Connection.S7
             // The block starts at the first op's offset; the ops were sorted and packed without
             // gaps, so each op's bytes line up with its address.
             int blockStartAddress = blockOperations.First().AbsoluteByteOffset;
-            // A copy, since the caller clears and reuses its list while an async write may still run.
+            // A copy, since the caller clears and reuses its list while an async write may still
+            // run.
             blockOperations = blockOperations.ToList();
 
             Action writeActionInBlock = () =>
@@ -2239,7 +2242,8 @@ namespace Connection.S7
                     {
                         blockOperations[i].Node.RaiseWriteSucceeded(blockOperations[i].ValueToAttempt);
                     }
-                    // Counted inside the write, so in async mode the count arrives when the task ends.
+                    // Counted inside the write, so in async mode the count arrives when the task
+                    // ends.
                     addSuccesses(blockOperations.Count);
                 }
                 catch (Exception ex)

@@ -151,7 +151,8 @@ public static class Utils
         var aBytes = new byte[iMin + 2];
         aBytes[0] = Convert.ToByte(iMax);
         aBytes[1] = Convert.ToByte(iMin);
-        // Copies all the encoded data; Encoding.Default is UTF-8, so a character may take several bytes.
+        // Copies all the encoded data; Encoding.Default is UTF-8, so a character may take several
+        // bytes.
         for (var c = 2; c < aBytes.Length; c++) aBytes[c] = bytes[c - 2];
         return aBytes;
     }
