@@ -382,12 +382,12 @@ namespace Connection.S7
 
             // The nodes keep the order the struct yields them and are not sorted, so only
             // neighbours in that order can be merged into one read.
-            var sortedNodes = plcStruct.Nodes.ToList();
+            var structNodes = plcStruct.Nodes.ToList();
 
             int i = 0;
-            while (i < sortedNodes.Count)
+            while (i < structNodes.Count)
             {
-                S7PlcNode currentNode = sortedNodes[i];
+                S7PlcNode currentNode = structNodes[i];
 
                 // Null nodes and nodes that fail Validate are dropped without any key in the
                 // result, whereas a bad offset below leaves a null entry.
@@ -413,9 +413,9 @@ namespace Connection.S7
                 int currentBlockPrevByteOffset = startByteOffset;
                 int currentBlockPrevBitOffset = startBitOffset;
 
-                while (lookAheadIndex < sortedNodes.Count)
+                while (lookAheadIndex < structNodes.Count)
                 {
-                    S7PlcNode nextNode = sortedNodes[lookAheadIndex];
+                    S7PlcNode nextNode = structNodes[lookAheadIndex];
                     if (nextNode == null || !nextNode.Validate() || !IsNodeContiguous(previousNodeInBlock, nextNode, currentBlockPrevByteOffset, currentBlockPrevBitOffset))
                     {
                         break;
@@ -1423,16 +1423,16 @@ namespace Connection.S7
                             // Calculate the actual byte and bit index within the 'rawData' array for the current bool item.
                             int absoluteBitIndex = bitOffsetForBool + i; // Current item's bit index from bit 0 of the first byte.
                             // From bit 0, item 9 lands in byte 9 / 8 = 1 at bit 9 % 8 = 1.
-                            int byteIndexInFirstBit = absoluteBitIndex / 8; // How many bytes deep into 'rawData' this bit's byte is.
-                            int bitPositionInByte = absoluteBitIndex % 8;   // The 0-7 position of this bit within 'rawData[byteIndexInFirstBit]'.
+                            int byteIndexInRawData = absoluteBitIndex / 8; // How many bytes deep into 'rawData' this bit's byte is.
+                            int bitPositionInByte = absoluteBitIndex % 8;   // The 0-7 position of this bit within 'rawData[byteIndexInRawData]'.
 
-                            if (byteIndexInFirstBit < rawData.Length)
+                            if (byteIndexInRawData < rawData.Length)
                             {
-                                convertedValue = Utils.GetBit(rawData, byteIndexInFirstBit, bitPositionInByte);
+                                convertedValue = Utils.GetBit(rawData, byteIndexInRawData, bitPositionInByte);
                             }
                             else
                             {
-                                throw new IndexOutOfRangeException($"尝试读取bool值 '{itemName}' 时，计算的字节索引 {byteIndexInFirstBit} 超出读取的字节数组范围 (长度 {rawData.Length})。");
+                                throw new IndexOutOfRangeException($"尝试读取bool值 '{itemName}' 时，计算的字节索引 {byteIndexInRawData} 超出读取的字节数组范围 (长度 {rawData.Length})。");
                             }
                         }
                         else if (elementCSharpType == typeof(byte))
@@ -2124,7 +2124,7 @@ namespace Connection.S7
                 // 确保只对非布尔且有效的操作进行字节级打包
                 var byteOps = dbGroup.Where(o => !o.IsBool && o.PreparedBytes != null && o.PreparedBytes.Length > 0).OrderBy(o => o.AbsoluteByteOffset).ToList();
 
-                var unawitedTasksInDb = new List<Task>();
+                var unawaitedTasksInDb = new List<Task>();
 
                 foreach (var boolItem in boolOps)
                 {
@@ -2147,12 +2147,12 @@ namespace Connection.S7
                     };
                     // Async mode starts one task per bool and awaits them all below before any
                     // byte block is written; sync mode writes them in order right here.
-                    if (isAsync) unawitedTasksInDb.Add(Task.Run(writeBoolAction));
+                    if (isAsync) unawaitedTasksInDb.Add(Task.Run(writeBoolAction));
                     else writeBoolAction();
                 }
 
-                if (isAsync && unawitedTasksInDb.Any()) await Task.WhenAll(unawitedTasksInDb);
-                unawitedTasksInDb.Clear();
+                if (isAsync && unawaitedTasksInDb.Any()) await Task.WhenAll(unawaitedTasksInDb);
+                unawaitedTasksInDb.Clear();
 
                 var currentPackedOpsInfo = new List<WriteOperationItem>();
                 var currentPackedData = new MemoryStream();
@@ -2190,7 +2190,7 @@ namespace Connection.S7
                             {
                                 // ToArray copies the buffer, so the block handed over keeps its
                                 // bytes after the stream is cleared for the next block.
-                                ProcessBlock(currentDb, currentPackedOpsInfo, currentPackedData.ToArray(), isAsync, unawitedTasksInDb, AddSuccesses);
+                                ProcessBlock(currentDb, currentPackedOpsInfo, currentPackedData.ToArray(), isAsync, unawaitedTasksInDb, AddSuccesses);
                                 currentPackedOpsInfo.Clear(); currentPackedData.SetLength(0);
                                 currentPackedOpsInfo.Add(currentOp);
                                 currentPackedData.Write(currentOp.PreparedBytes, 0, currentOp.PreparedBytes.Length);
@@ -2198,7 +2198,7 @@ namespace Connection.S7
                         }
                         else // Not contiguous
                         {
-                            ProcessBlock(currentDb, currentPackedOpsInfo, currentPackedData.ToArray(), isAsync, unawitedTasksInDb, AddSuccesses);
+                            ProcessBlock(currentDb, currentPackedOpsInfo, currentPackedData.ToArray(), isAsync, unawaitedTasksInDb, AddSuccesses);
                             currentPackedOpsInfo.Clear(); currentPackedData.SetLength(0);
                             currentPackedOpsInfo.Add(currentOp);
                             currentPackedData.Write(currentOp.PreparedBytes, 0, currentOp.PreparedBytes.Length);
@@ -2207,11 +2207,11 @@ namespace Connection.S7
                 }
                 // The last open block is written after the loop ends.
                 if (currentPackedOpsInfo.Any()) // Process any remaining block
-                    ProcessBlock(currentDb, currentPackedOpsInfo, currentPackedData.ToArray(), isAsync, unawitedTasksInDb, AddSuccesses);
+                    ProcessBlock(currentDb, currentPackedOpsInfo, currentPackedData.ToArray(), isAsync, unawaitedTasksInDb, AddSuccesses);
 
                 currentPackedData.Dispose();
                 // In async mode every block write of this DB finishes before the next DB starts.
-                if (isAsync && unawitedTasksInDb.Any()) await Task.WhenAll(unawitedTasksInDb);
+                if (isAsync && unawaitedTasksInDb.Any()) await Task.WhenAll(unawaitedTasksInDb);
             }
             return successCount;
         }

@@ -905,10 +905,10 @@ public class S7PlcDb
         if (!_netplc.IsConnected) return false;
         // The offset splits into a byte part and a bit part, for example "4.1" becomes byte 4, bit
         // 1.
-        var (db,bit) = Utils.SplitOffset(offset);
+        var (byteOffset,bit) = Utils.SplitOffset(offset);
         try
         {
-            _netplc.WriteBit(DataType.DataBlock, _id, db, bit, value);
+            _netplc.WriteBit(DataType.DataBlock, _id, byteOffset, bit, value);
             return true;
         }
         catch (Exception)

@@ -125,11 +125,11 @@ public static class Utils
         {
             // Reverses all eight bytes into a scratch buffer so the source array is left
             // untouched.
-            var bytestring = new byte[8];
+            var reversed = new byte[8];
             for (var i = 0; i < 8; i++)
                 //读取8位
-                bytestring[i] = bytes[startIndex + 7 - i];
-            return BitConverter.ToDouble(bytestring, 0);
+                reversed[i] = bytes[startIndex + 7 - i];
+            return BitConverter.ToDouble(reversed, 0);
         }
 
         return BitConverter.ToDouble(bytes, startIndex);
@@ -145,12 +145,11 @@ public static class Utils
         // Header is [max][actual] followed by the data. "AB" with length 10 gives {10, 2, 0x41,
         // 0x42}. Convert.ToByte throws OverflowException for counts above 255, and a null string
         // throws. The actual length counts the encoded bytes.
-        var iMax = length;
-        var iMin = Encoding.Default.GetByteCount(myString);
+        var byteCount = Encoding.Default.GetByteCount(myString);
         var bytes = Encoding.Default.GetBytes(myString);
-        var aBytes = new byte[iMin + 2];
-        aBytes[0] = Convert.ToByte(iMax);
-        aBytes[1] = Convert.ToByte(iMin);
+        var aBytes = new byte[byteCount + 2];
+        aBytes[0] = Convert.ToByte(length);
+        aBytes[1] = Convert.ToByte(byteCount);
         // Copies all the encoded data; Encoding.Default is UTF-8, so a character may take several
         // bytes.
         for (var c = 2; c < aBytes.Length; c++) aBytes[c] = bytes[c - 2];

@@ -19,12 +19,12 @@ public class HeartBeat
 
     public event Action<bool> StatusChanged;
 
-    public HeartBeat(S7PlcNode node, S7Plc d)
+    public HeartBeat(S7PlcNode node, S7Plc plc)
     {
         _node = node;
         _timer = new System.Timers.Timer();
         _timer.Interval = Interval;
-        Plc = d;
+        Plc = plc;
     }
 
     public void Start()

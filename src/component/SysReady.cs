@@ -5,18 +5,16 @@ public class SysReady
     private readonly Timer? _timer;
     private bool _ready;
 
-    public SysReady(S7PlcNode node, S7Plc d)
+    public SysReady(S7PlcNode node, S7Plc plc)
     {
-        var readyNode = node;
-        var device = d;
         // Created disabled. SetReady starts it: the first write happens immediately, then one
         // every 500 ms. Write errors are swallowed.
         _timer = new Timer(_ =>
             {
                 try
                 {
-                    if (!device.IsConnected) return;
-                    device.UseBlock(readyNode.Db).WriteBool(readyNode.Offset, _ready);
+                    if (!plc.IsConnected) return;
+                    plc.UseBlock(node.Db).WriteBool(node.Offset, _ready);
                 }
                 catch
                 {
