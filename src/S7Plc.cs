@@ -473,9 +473,8 @@ namespace Connection.S7
                         // A lone field is read through the cached S7PlcDb, which interprets
                         // Offset, BitLength and Type itself; any exception becomes a null value
                         // for that title.
-                        object val = this.UseBlock(currentNode.Db)
+                        resultDict[currentNode.Title] = this.UseBlock(currentNode.Db)
                                          .ReadValue(currentNode.Offset, currentNode.BitLength, currentNode.Type);
-                        resultDict[currentNode.Title] = val;
                     }
                     catch (Exception)
                     {

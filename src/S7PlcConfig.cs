@@ -286,8 +286,7 @@ public class S7PlcConfig : BaseConfig
     public S7PlcNode? GetNode(string nodeTitle)
     {
         // Title lookup ignores case, so "Motor1" and "MOTOR1" find the same node.
-        var node = Nodes.FirstOrDefault(node => string.Equals(node.Title, nodeTitle, StringComparison.OrdinalIgnoreCase));
-        return node ?? default(S7PlcNode);
+        return Nodes.FirstOrDefault(node => string.Equals(node.Title, nodeTitle, StringComparison.OrdinalIgnoreCase));
     }
 
 

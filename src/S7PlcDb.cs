@@ -1,13 +1,7 @@
 using System.Text;
 using S7.Net;
-using Conversion = S7.Net.Conversion;
-using DataType = S7.Net.DataType;
 using System.Collections;
 using System.Web;
-
-// 确保引入必要的命名空间
-using System.Collections.Generic; // 用于 Dictionary 和 List
-using System.Linq;                // 用于可能需要的 LINQ 操作 (例如 Any)
 
 namespace Connection.S7;
 
@@ -142,8 +136,7 @@ public class S7PlcDb
         // 直接读取原始字节
         byte[] bytes = _netplc.ReadBytes(DataType.DataBlock, _id, offset, length);
         // 手动解码 ASCII
-        string str = System.Text.Encoding.ASCII.GetString(bytes).Replace("\0", "");
-        return str;
+        return System.Text.Encoding.ASCII.GetString(bytes).Replace("\0", "");
     }
 
     /// <summary>
@@ -193,8 +186,7 @@ public class S7PlcDb
         if (!_netplc.IsConnected) return 0.0;
         // The PLC holds LReal big-endian, as WriteDouble writes it.
         var bytes = _netplc.ReadBytes(DataType.DataBlock, _id, int.Parse(offset), 8);
-        var value = Utils.GetDouble(bytes, 0);
-        return value;
+        return Utils.GetDouble(bytes, 0);
     }
 
     /// <summary>
@@ -400,9 +392,7 @@ public class S7PlcDb
         // Bit 0 is the lowest bit. For example, bitInByteIndex 3 gives mask 0x08.
         byte mask = (byte)(1 << bitInByteIndex);
 
-        bool bitValue = (targetByte & mask) != 0;
-
-        return bitValue;
+        return (targetByte & mask) != 0;
     }
 
     /// <summary>
@@ -617,19 +607,19 @@ public class S7PlcDb
         {
             returnVal = ReadByte(offset);
         }
-        else if (returnType is { Name: "Int16" } or {FullName: "System.Int16"})
+        else if (returnType == typeof(short))
         {
             returnVal = ReadShort(offset);
         }
-        else if (returnType is { Name: "UInt16" } or {FullName: "System.UInt16"})
+        else if (returnType == typeof(ushort))
         {
             returnVal = ReadUInt(offset);
         }
-        else if (returnType is { Name: "Int32" } or {FullName: "System.Int32"})
+        else if (returnType == typeof(int))
         {
             returnVal = ReadDInt(offset);
         }
-        else if (returnType is { Name: "UInt32" } or {FullName: "System.UInt32"})
+        else if (returnType == typeof(uint))
         {
             returnVal = ReadUDInt(offset);
         }
@@ -690,8 +680,7 @@ public class S7PlcDb
         // A call with only an offset resolves to this overload, not to the one with an optional
         // length.
         if (!_netplc.IsConnected) return default!;
-        var val = _netplc.Read(GenAddress<T>(offset));
-        return (T)val!;
+        return (T)_netplc.Read(GenAddress<T>(offset))!;
     }
 
     /// <summary>
@@ -953,7 +942,6 @@ public class S7PlcDb
         // The node's Offset becomes the watch key, so two nodes with the same offset share one
         // watch.
         WatchModel model = new(node.Offset, node.Type, callback);
-        model.Callback = callback;
         // 使用 TryAdd 方法避免重复键报错
         _watchCallbacks.TryAdd(model.Offset, model);
         InitWatch();

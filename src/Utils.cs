@@ -165,7 +165,7 @@ public static class Utils
         var myStrBuffer = Encoding.Default.GetBytes(str);
     
         // 组合字符串的字节数组和特定的字节值
-        myStrBuffer = new byte[] { Convert.ToByte(254), Convert.ToByte(myStrBuffer.Length) }.Concat(myStrBuffer)
+        myStrBuffer = new byte[] { 254, Convert.ToByte(myStrBuffer.Length) }.Concat(myStrBuffer)
                                                                                     .ToArray();
         // The max-length byte is always 254 and the second byte is the byte count. "AB" gives
         // {254, 2, 0x41, 0x42}.
@@ -231,9 +231,8 @@ public static class Utils
         // 确保maxLength不超过S7 String的协议限制（最大254字节）
         if (maxLength > 254) maxLength = 254;
 
-        byte[] contentBytes;
         // ASCII gives one byte per character and turns non-ASCII characters into '?'.
-        contentBytes = Encoding.ASCII.GetBytes(sourceString);
+        byte[] contentBytes = Encoding.ASCII.GetBytes(sourceString);
 
         // 计算实际要包含到字节数组中的字符串数据长度。
         // 如果源字符串长度超过最大长度，则截断。
