@@ -756,7 +756,7 @@ namespace Connection.S7
         }
 
         /// <summary>
-        /// 获取S7PlcNet实例
+        /// 获取S7.Net的Plc实例
         /// </summary>
         /// <returns>内部使用的Plc对象</returns>
         public Plc GetPlc()
@@ -1921,7 +1921,7 @@ namespace Connection.S7
 
         #endregion
 
-        #region GPT生成批量读写
+        #region 批量写入
         /// <summary>
         /// 将指定的字节数组批量写入PLC的指定数据块中的连续地址。
         /// </summary>
@@ -2159,7 +2159,6 @@ namespace Connection.S7
                 for (int i = 0; i < byteOps.Count; i++)
                 {
                     var currentOp = byteOps[i];
-                    if (currentOp.PreparedBytes == null || currentOp.PreparedBytes.Length == 0) continue; // Should be filtered, but defensive
 
                     // An op joins the current block only if it starts exactly where the last one
                     // ended and the block stays within MAX_READ_CHUNK_SIZE. An Int at 10 (2 bytes)
@@ -2290,7 +2289,7 @@ namespace Connection.S7
         /// <summary>
         /// 根据PLC数据块的地址顺序批量将内存中的值（由S7PlcNode对象确定）写入到PLC上。
         /// S7PlcNode对象的Value属性包含要写入的值。
-        /// 现在为同步版本。
+        /// 同步版本。
         /// </summary>
         /// <param name="nodesToWrite">要写入的节点列表。</param>
         /// <returns>成功写入的（最终状态良好的）节点数量。</returns>
@@ -2306,7 +2305,7 @@ namespace Connection.S7
 
         /// <summary>
         /// 将指定的值写入到对应的S7PlcNode上。
-        /// 现在为同步版本。
+        /// 同步版本。
         /// </summary>
         /// <param name="nodesAndValuesToWrite">键是要写入的S7PlcNode实例，值是要写入的值（为null时使用节点的Value属性）。</param>
         /// <returns>成功写入的（最终状态良好的）节点数量。</returns>

@@ -167,7 +167,6 @@ public class S7PlcConfig : BaseConfig
             throw new ArgumentException("Merge operation requires an S7PlcConfig instance.", nameof(other));
         }
 
-        // 使用条件运算符简化合并逻辑
         Name = !string.IsNullOrWhiteSpace(otherConfig.Name) ? otherConfig.Name : Name;
         Type = !string.IsNullOrWhiteSpace(otherConfig.Type) ? otherConfig.Type : Type;
         Ip = !string.IsNullOrWhiteSpace(otherConfig.Ip) ? otherConfig.Ip : Ip;
@@ -177,10 +176,8 @@ public class S7PlcConfig : BaseConfig
         Description = !string.IsNullOrWhiteSpace(otherConfig.Description) ? otherConfig.Description : Description;
         Enabled = otherConfig.Enabled;
 
-        // 优化合并逻辑：使用 LINQ 查询简化
         foreach (var newNode in otherConfig.Nodes)
         {
-            // 使用 FirstOrDefault 简化并优化查找逻辑
             var existingNode = Nodes.FirstOrDefault(n => string.Equals(n.Title, newNode.Title, StringComparison.OrdinalIgnoreCase));
 
             if (existingNode != null)

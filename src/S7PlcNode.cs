@@ -194,7 +194,7 @@ public class S7PlcNode : INotifyPropertyChanged, ICloneable, IEquatable<S7PlcNod
             return TypeHelper.ConvertTiaTypeToCSharpType(Type);
     }
 
-    #region Enhanced Property Change and Validation (增强的属性更改和验证)
+    #region Property Change (属性更改)
 
     public event PropertyChangedEventHandler PropertyChanged;
     protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)
