@@ -71,7 +71,7 @@ namespace Connection.S7
         /// </summary>
         public string Name => _name;
         /// <summary>
-        /// 构造函数，初始化S7PlcServer实例
+        /// 构造函数，初始化S7Plc实例
         /// </summary>
         /// <param name="cpuType">PLC的CPU类型</param>
         /// <param name="ip">PLC的IP地址</param>

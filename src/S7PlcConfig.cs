@@ -107,17 +107,17 @@ public class S7PlcConfig : BaseConfig
     }
     public override string ConfigPath { get; set; } = Path.Combine(Environment.CurrentDirectory, "s7.config.json");
     public override string Key { get; set; } = "s7";
-    private ObservableCollection<S7PlcNode> _nodes = new(); // 定义一个ObservableCollection<S7PlcNode>类型的私有变量_nodes，并初始化为空的ObservableCollection<S7PlcNode>对象
+    private ObservableCollection<S7PlcNode> _nodes = new();
 
     public ObservableCollection<S7PlcNode> Nodes
     {
-        get => _nodes; // 返回_nodes变量的值
+        get => _nodes;
         set
         {
             // A null assignment becomes an empty collection, so Nodes is never null for Count,
             // GetNode or Merge.
-            _nodes = value ?? []; // 如果value为null，则将_nodes赋值为空的ObservableCollection<S7PlcNode>对象，否则将value赋值给_nodes
-            OnPropertyChanged(); // 当属性值发生变化时，触发属性变更通知
+            _nodes = value ?? [];
+            OnPropertyChanged();
             // Count is derived from Nodes, so replacing the collection must also raise a change
             // for Count.
             OnPropertyChanged(nameof(Count));
