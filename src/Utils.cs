@@ -145,11 +145,10 @@ public static class Utils
         // Header is [max][actual] followed by the data. "AB" with length 10 gives {10, 2, 0x41,
         // 0x42}. Convert.ToByte throws OverflowException for counts above 255, and a null string
         // throws. The actual length counts the encoded bytes.
-        var byteCount = Encoding.Default.GetByteCount(myString);
         var bytes = Encoding.Default.GetBytes(myString);
-        var aBytes = new byte[byteCount + 2];
+        var aBytes = new byte[bytes.Length + 2];
         aBytes[0] = Convert.ToByte(length);
-        aBytes[1] = Convert.ToByte(byteCount);
+        aBytes[1] = Convert.ToByte(bytes.Length);
         // Copies all the encoded data; Encoding.Default is UTF-8, so a character may take several
         // bytes.
         for (var c = 2; c < aBytes.Length; c++) aBytes[c] = bytes[c - 2];
